@@ -127,10 +127,9 @@ class ApplicationInstallationChecker
 
         if (!string.IsNullOrEmpty(uninstallString))
         {
-            // The quotes are trimmed only at the ends, so an uninstall string followed by
-            // arguments keeps its text after the path. The folder is then cut at the last
-            // backslash, which may fall inside those arguments.
-            string cleanPath = uninstallString.Trim('\"');
+            // A quoted uninstaller path ends at its closing quote, so the arguments after it are
+            // left out. The folder is then cut at the last backslash of what remains.
+            string cleanPath = uninstallString.StartsWith("\"") ? uninstallString.Split('"')[1] : uninstallString.Trim('\"');
             int lastBackslash = cleanPath.LastIndexOf('\\');
             // Requiring a backslash past position 0 rejects bare file names and strings that start
             // with one.
