@@ -83,25 +83,33 @@ class ApplicationInstallationChecker
 
                 foreach (string subKeyName in uninstallKey.GetSubKeyNames())
                 {
-                    using (RegistryKey appKey = uninstallKey.OpenSubKey(subKeyName))
+                    // An entry that can't be read, or that is gone since the list was taken, is
+                    // passed over so that the rest of the list is still searched.
+                    try
                     {
-                        string displayName = appKey.GetValue("DisplayName") as string;
-                        string installLocation = appKey.GetValue("InstallLocation") as string;
-                        string uninstallString = appKey.GetValue("UninstallString") as string;
-                        Console.WriteLine($"displayName: {displayName}");
-                        Console.WriteLine($"installLocation: {installLocation}");
-                        Console.WriteLine($"uninstallString: {uninstallString}");
-                        if (!string.IsNullOrEmpty(displayName) && IsPartialMatch(displayName, fullName))
+                        using (RegistryKey appKey = uninstallKey.OpenSubKey(subKeyName))
                         {
-                            string installPath = DetermineInstallPath(installLocation, uninstallString);
-
-                            return new ApplicationInfo
+                            string displayName = appKey.GetValue("DisplayName") as string;
+                            string installLocation = appKey.GetValue("InstallLocation") as string;
+                            string uninstallString = appKey.GetValue("UninstallString") as string;
+                            Console.WriteLine($"displayName: {displayName}");
+                            Console.WriteLine($"installLocation: {installLocation}");
+                            Console.WriteLine($"uninstallString: {uninstallString}");
+                            if (!string.IsNullOrEmpty(displayName) && IsPartialMatch(displayName, fullName))
                             {
-                                IsInstalled = true,
-                                DisplayName = displayName,
-                                InstallPath = installPath ?? "Path not found"
-                            };
+                                string installPath = DetermineInstallPath(installLocation, uninstallString);
+
+                                return new ApplicationInfo
+                                {
+                                    IsInstalled = true,
+                                    DisplayName = displayName,
+                                    InstallPath = installPath ?? "Path not found"
+                                };
+                            }
                         }
+                    }
+                    catch
+                    {
                     }
                 }
             }
@@ -110,8 +118,8 @@ class ApplicationInstallationChecker
         }
         catch
         {
-            // Any registry failure, such as denied access to a subkey, makes this whole path count
-            // as not installed rather than ending the search.
+            // Any other registry failure, such as denied access to the uninstall list itself, makes
+            // this whole path count as not installed rather than ending the search.
             return new ApplicationInfo { IsInstalled = false };
         }
     }
