@@ -24,8 +24,7 @@ class ApplicationInstallationChecker
         ApplicationInfo appInfo = CheckApplicationInstalled(args[0]);
         if (appInfo.IsInstalled)
         {
-            Console.WriteLine("Installed:" + appInfo.InstallPath
-               + "");
+            Console.WriteLine("Installed:" + appInfo.InstallPath);
             return 0;
         }
         else
