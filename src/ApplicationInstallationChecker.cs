@@ -34,7 +34,7 @@ class ApplicationInstallationChecker
         }
     }
 
-    private static ApplicationInfo CheckApplicationInstalled(string fullName)
+    private static ApplicationInfo CheckApplicationInstalled(string applicationName)
     {
         try
         {
@@ -51,7 +51,7 @@ class ApplicationInstallationChecker
             {
                 foreach (var path in registryPaths)
                 {
-                    ApplicationInfo result = CheckRegistryForApplication(hive, path, fullName);
+                    ApplicationInfo result = CheckRegistryForApplication(hive, path, applicationName);
                     if (result.IsInstalled)
                     {
                         return result;
@@ -68,7 +68,7 @@ class ApplicationInstallationChecker
         }
     }
 
-    private static ApplicationInfo CheckRegistryForApplication(RegistryHive hive, string basePath, string fullName)
+    private static ApplicationInfo CheckRegistryForApplication(RegistryHive hive, string basePath, string applicationName)
     {
         try
         {
@@ -94,7 +94,7 @@ class ApplicationInstallationChecker
                             Console.WriteLine($"displayName: {displayName}");
                             Console.WriteLine($"installLocation: {installLocation}");
                             Console.WriteLine($"uninstallString: {uninstallString}");
-                            if (!string.IsNullOrEmpty(displayName) && IsPartialMatch(displayName, fullName))
+                            if (!string.IsNullOrEmpty(displayName) && IsPartialMatch(displayName, applicationName))
                             {
                                 string installPath = DetermineInstallPath(installLocation, uninstallString);
 
